@@ -1,0 +1,40 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+namespace msclr._detail
+{
+    internal partial class DeviceContextHandle : IDisposable
+    {
+        private unsafe ID3D11DeviceContext* ptr;
+
+        /// <summary>
+        /// Keeps the context pointer exactly as passed, null included.
+        /// </summary>
+        public unsafe DeviceContextHandle(ID3D11DeviceContext* p)
+        {
+            ptr = p;
+        }
+
+        [SpecialName]
+        public unsafe ID3D11DeviceContext* op_MemberSelection()
+        {
+            return ptr;
+        }
+
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        {
+            // Release work runs only on explicit disposal; false leaves the pointer untouched.
+            if (disposing)
+            {
+                ahm();
+            }
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}
