@@ -48,6 +48,21 @@ namespace CamoSupport
         }
 
         [DllImport("kernel32.dll")]
+        private static extern bool CloseHandle(void* handle);
+
+        /// <summary>
+        /// Stop and release the pin, the driver, the buffer and the event, each once.
+        /// </summary>
+        private void Close()
+        {
+            _running = false;
+            if (_pin != null) { _pin->Release(); _pin = null; }
+            if (_driver != null) { _driver->Release(); _driver = null; }
+            if (_buffer != null) { Marshal.FreeHGlobal((IntPtr)_buffer); _buffer = null; }
+            if (_event != null) { CloseHandle(_event); _event = null; }
+        }
+
+        [DllImport("kernel32.dll")]
         private static extern UInt32 WaitForSingleObject(void* handle, UInt32 milliseconds);
 
         /// <summary>

@@ -9,6 +9,35 @@ namespace CamoSupport
 
         ID3D11Device* Device = null;
         ID3D11DeviceContext* DeviceContext = null;
+
+        /// <summary>
+        /// Create the d3d device, its immediate context and read the adapter's description
+        /// </summary>
+        public VideoDevice()
+        {
+            ID3D11Device* device;
+            ID3D11DeviceContext* context;
+            int hr = D3D11.D3D11CreateDevice(null, &device, &context);
+            if (hr < 0)
+            {
+                throw new VideoException("Could not create the D3D11 device", System.Runtime.InteropServices.Marshal.GetExceptionForHR(hr));
+            }
+            Device = device;
+            DeviceContext = context;
+
+            IDXGIDevice* dxgiDevice;
+            IDXGIAdapter* adapter;
+            DXGI_ADAPTER_DESC desc;
+            if (Device->QueryInterface(&dxgiDevice) < 0 || dxgiDevice->GetAdapter(&adapter) < 0)
+            {
+                Destroy();
+                throw new VideoException("Could not get the D3D11 device's adapter");
+            }
+            adapter->GetDesc(&desc);
+            Description = new string(desc.Description);
+            adapter->Release();
+            dxgiDevice->Release();
+        }
         /// <summary>
         /// Get the native d3d device handle so an (unsafe) pointer can be constructed in C#
         /// </summary>
@@ -67,6 +96,20 @@ namespace CamoSupport
             // The finalizer and Dispose both go through Destroy, so it has to handle an
             // already-released device.
             Destroy();
+        }
+
+        private void Destroy()
+        {
+            if (DeviceContext != null)
+            {
+                DeviceContext->Release();
+                DeviceContext = null;
+            }
+            if (Device != null)
+            {
+                Device->Release();
+                Device = null;
+            }
         }
 
         [HandleProcessCorruptedStateExceptions]

@@ -91,6 +91,15 @@ namespace CamoSupport
             Destroy();
         }
 
+        private void DestroySwapchain()
+        {
+            if (SwapChain != null)
+            {
+                SwapChain->Release();
+                SwapChain = null;
+            }
+        }
+
         private void Destroy()
         {
             // The swap chain is released before the window it presents into is destroyed.

@@ -237,7 +237,7 @@ namespace Camo {
         public int FillBuffer(ref DirectShow.IMediaSampleImpl _sample) {
             this.ConnectionListener.Start();
             var frame = this.ConnectionListener.GetNextFrame();
-            if (frame.Result == ConnectionListener.FrameResult.ResultEnum.NotConnected) {
+            if (frame.Result == ConnectionListener.FrameResult.ResultEnum.NotConfigured) {
                 return this.ShowPlaceholder(ref _sample, this.ConfigureCamoImage);
             } else if (frame.Result == ConnectionListener.FrameResult.ResultEnum.AlreadyConnected) {
                 return this.ShowPlaceholder(ref _sample, this.AlreadyConnectedImage);

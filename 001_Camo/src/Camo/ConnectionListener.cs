@@ -1,4 +1,3 @@
-using Camo.Utilities;
 using System;
 using System.Diagnostics;
 using System.IO;

@@ -31,6 +31,15 @@ namespace msclr._detail
             }
         }
 
+        private unsafe void ahm()
+        {
+            if (ptr != null)
+            {
+                ptr->Release();
+                ptr = null;
+            }
+        }
+
         public void Dispose()
         {
             Dispose(true);
