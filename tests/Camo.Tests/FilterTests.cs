@@ -37,7 +37,8 @@ namespace Camo.Tests
             Assert.Equal(1280 * 720 * 3, properties.cbBuffer);
             Assert.Equal(2, capture.Filter.GetMiscFlags());
 
-            Assert.Equal(new[] { 640, 480 }, new[] { new Capture("640x480").Format.Width, new Capture("640x480").Format.Height });
+            var configured = new Capture("640x480").Format;
+            Assert.Equal(new[] { 640, 480 }, new[] { configured.Width, configured.Height });
         }
 
         [Fact]
