@@ -162,8 +162,6 @@ public unsafe struct ID3D11Texture2D
     internal int SharedHandle;
     internal long Size => Desc.Width * Desc.Height * 4L;
 
-    public uint AddRef() { fixed (void* p = &this) return Com.AddRef(p); }
-
     public uint Release()
     {
         fixed (ID3D11Texture2D* p = &this)
