@@ -24,7 +24,7 @@ namespace Camo
 				ListenTask = Task.Run(() =>
 				{
 					Listen(CancelSource.Token);
-				}, CancelSource.Token);
+				});
 			}
 		}
 
