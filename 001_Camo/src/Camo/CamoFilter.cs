@@ -89,10 +89,13 @@ namespace Camo {
             }
             var configBmp = config.Draw(configWidth, configHeight);
             var bmp = new Bitmap(DefaultWidth, DefaultHeight, PixelFormat.Format24bppRgb);
-            using (var graphics = Graphics.FromImage(bmp)) {
-                graphics.FillRectangle(new SolidBrush(backColor), 0, 0, bmp.Width, bmp.Height);
+            using (configBmp)
+            using (var graphics = Graphics.FromImage(bmp))
+            using (var brush = new SolidBrush(backColor)) {
+                graphics.FillRectangle(brush, 0, 0, bmp.Width, bmp.Height);
                 graphics.DrawImage(configBmp, left, top);
             }
+            using (bmp)
             using (var stream = new System.IO.MemoryStream()) {
                 bmp.Save(stream, ImageFormat.Bmp);
                 return stream.ToArray().Skip(54).ToArray();

@@ -50,7 +50,8 @@ namespace Camo
 		{
 			FrameAvailable.WaitOne();
 
-			return CurrentFrame;
+			lock (FrameAvailable)
+				return CurrentFrame;
 		}
 		#endregion
 
@@ -128,7 +129,10 @@ namespace Camo
                                 while (!cancelToken.IsCancellationRequested)
                                 {
                                     var lengthBytes = new byte[4];
-                                    var length_read = stream.Read(lengthBytes, 0, lengthBytes.Length);
+                                    var length_read = 0;
+                                    int headerRead;
+                                    while (length_read < lengthBytes.Length && (headerRead = stream.Read(lengthBytes, length_read, lengthBytes.Length - length_read)) > 0)
+                                        length_read += headerRead;
                                     var length = BitConverter.ToUInt32(lengthBytes, 0);
 
                                     if (length_read != lengthBytes.Length)
@@ -191,7 +195,8 @@ namespace Camo
 
         private void SetNextFrame(FrameResult frame)
 		{
-			CurrentFrame = frame;
+			lock (FrameAvailable)
+				CurrentFrame = frame;
 			FrameAvailable.Set();
 		}
 		#endregion
