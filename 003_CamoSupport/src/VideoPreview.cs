@@ -1,7 +1,5 @@
-using Microsoft.Win32.SafeHandles;
 using System;
 using System.Runtime.ExceptionServices;
-using System.Dynamic;
 using System.Runtime.InteropServices;
 
 namespace CamoSupport

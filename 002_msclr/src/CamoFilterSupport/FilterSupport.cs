@@ -1,5 +1,4 @@
 using System;
-using msclr;
 using System.Runtime.InteropServices;
 
 namespace CamoFilterSupport
