@@ -46,8 +46,7 @@ namespace CamoSupport
             {
                 // Returns the raw pointer without taking a reference; it is only valid while this
                 // object has not been destroyed.
-                IntPtr result = new System.IntPtr(this.Device);
-                return result;
+                return new IntPtr(this.Device);
             }
         }
 
@@ -59,8 +58,7 @@ namespace CamoSupport
             get
             {
                 // Like DeviceHandle, this is the raw pointer with no extra reference held.
-                IntPtr result = new System.IntPtr(this.DeviceContext);
-                return result;
+                return new IntPtr(this.DeviceContext);
             }
         }
 

@@ -22,8 +22,7 @@ namespace CamoSupport
         public IntPtr WindowHandle
         {
             get {
-                IntPtr result = new System.IntPtr(this.ContainerHandle);
-                return result;
+                return new IntPtr(this.ContainerHandle);
             }
         }
 
@@ -39,7 +38,7 @@ namespace CamoSupport
         /// <param name="height"></param>
         public void MovePreview(int x, int y, int width, int height)
         {
-            IntPtr previewHandle = new System.IntPtr(this.PreviewHandle);
+            IntPtr previewHandle = new IntPtr(this.PreviewHandle);
             // Before the preview window exists, or after it is destroyed, the move is skipped.
             if (previewHandle != IntPtr.Zero)
             {
@@ -63,7 +62,7 @@ namespace CamoSupport
             // Shares the lock with other window code so two threads cannot both destroy a handle
             // and leave it dangling.
             lock (this.WindowLock) {
-                IntPtr handle = new System.IntPtr(this.PreviewHandle);
+                IntPtr handle = new IntPtr(this.PreviewHandle);
                 if (handle != IntPtr.Zero)
                 {
                     DestroyWindow(handle);
@@ -72,7 +71,7 @@ namespace CamoSupport
                     PreviewHandle = null;
                 }
                 // The preview is destroyed before its container, so the child goes first.
-                handle = new System.IntPtr(this.ContainerHandle);
+                handle = new IntPtr(this.ContainerHandle);
                 if (handle != IntPtr.Zero)
                 {
                     DestroyWindow(handle);

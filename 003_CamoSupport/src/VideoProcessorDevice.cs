@@ -52,9 +52,9 @@ namespace CamoSupport
         {
             get
             {
-                // Narrows the native handle to 32 bits through long; any high bits of a 64-bit
-                // value are dropped.
-                return (int)(long)this.OutputTextureHandle;
+                // Narrows the native handle to 32 bits; any high bits of a 64-bit value are
+                // dropped.
+                return (int)this.OutputTextureHandle;
             }
         }
 
