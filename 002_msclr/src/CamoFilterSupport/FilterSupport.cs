@@ -122,7 +122,7 @@ namespace CamoFilterSupport
         /// violations.
         /// </summary>
         [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool notFromFinalizer)
+        protected virtual void Dispose(bool notFromFinalizer)
         {
             // With false nothing is released here.
             if (notFromFinalizer)
@@ -147,13 +147,7 @@ namespace CamoFilterSupport
                             }
                             finally
                             {
-                                try
-                                {
-                                    Device.Dispose();
-                                }
-                                finally
-                                {
-                                }
+                                Device.Dispose();
                             }
                         }
                     }
@@ -165,5 +159,5 @@ namespace CamoFilterSupport
             Dispose(true);
             GC.SuppressFinalize(this);
         }
-    };
-};
+    }
+}

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 
 namespace msclr._detail
 {
@@ -22,7 +21,7 @@ namespace msclr._detail
             return ptr;
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
             // Release work runs only on explicit disposal; false leaves the pointer untouched.
             if (disposing)
