@@ -18,7 +18,7 @@ namespace Camo {
         private const int c_nMaxFPS = 30;
         private const int AM_FILTER_MISC_FLAGS_IS_SOURCE = 2;
 
-        protected int m_nBitCount = 24;
+        protected int m_nBitCount = c_nDefaultBitCount;
         protected long m_nAvgTimePerFrame = 333333;
 
         private byte[] ConfigureCamoImage;
